@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Xml.Linq;
+using Microsoft.SharePoint;
+using TagCloud.TagCloud;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The jobs of shared/jobs.md, driven as the host drives them, on the content of site.xml.
+    /// </summary>
+    public class JobTests
+    {
+        private readonly SPSite site = SPSiteLoader.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site.xml"), "http://localhost");
+
+        private SPList Notes
+        {
+            get { return site.RootWeb.Lists[0]; }
+        }
+
+        [Fact]
+        public void TagColumnConfigured()
+        {
+            SPField field = Notes.Fields["Tags"];
+            Assert.Equal("/search?q=", XElement.Parse(field.SchemaXml).Attribute("Target").Value);
+
+            field.SetCustomProperty("Target", "/find?k=");
+            field.Update();
+            Assert.Equal("/find?k=", XElement.Parse(field.SchemaXml).Attribute("Target").Value);
+        }
+
+        [Fact]
+        public void TagColumnDisplayed()
+        {
+            Assert.Equal("<a href=\"/search?q=red\">red</a><span>, </span><a href=\"/search?q=%20blue\"> blue</a>", Display(Notes, 0));
+        }
+
+        [Fact]
+        public void TagColumnDisplayedWithoutTargetOrValue()
+        {
+            SPList documents = site.RootWeb.Lists[1];
+            Assert.Equal("<a href=\"http://localhost/_layouts/OSSSearchResults.aspx?k=red\">red</a>", Display(documents, 0));
+            Assert.Equal("", Display(Notes, 2));
+        }
+
+        [Fact]
+        public void CloudShown()
+        {
+            Cloud cloud = Build(new Cloud());
+            Assert.Equal(new[] { "red|4 occorrenze|14pt", "blue|1 occorrenze|8pt", "green|1 occorrenze|8pt" },
+                Find<LinkButton>(cloud).Select(link => link.Text + "|" + link.ToolTip + "|" + link.Font.Size));
+        }
+
+        [Theory]
+        [InlineData(Enumerations.SearchScopes.Web, true, "/", "red:3 blue:1")]
+        [InlineData(Enumerations.SearchScopes.Web, false, "/", "red:3 blue:1 :1")]
+        [InlineData(Enumerations.SearchScopes.Recursive, false, "/sub", "green:1 red:1")]
+        public void CloudTakesScopeAndQueryPath(Enumerations.SearchScopes scope, bool cache, string web, string tags)
+        {
+            SPContext.Current.Web = site.RootWeb.WebsBelow().Single(w => w.ServerRelativeUrl == web);
+            Cloud cloud = Build(new Cloud { Scope = scope, IsActivatedCache = cache });
+            Assert.Equal(tags, string.Join(" ", Find<LinkButton>(cloud).Select(link => link.Text + ":" + link.ToolTip.Split(' ')[0])));
+        }
+
+        [Fact]
+        public void CloudSizesTagsByCount()
+        {
+            Notes.Items.Clear();
+            for (int i = 1; i <= 11; i++)
+            {
+                var item = new SPListItem { ParentList = Notes, ID = i };
+                item["Tags"] = string.Join(",", Enumerable.Range(1, i).Select(k => "t" + k));
+                Notes.Items.Add(item);
+            }
+            Cloud cloud = Build(new Cloud { Scope = Enumerations.SearchScopes.Web });
+            Assert.Equal(new[] { 26, 26, 24, 22, 20, 18, 16, 14, 12, 10, 8 },
+                Find<LinkButton>(cloud).Where(link => link.Text.StartsWith("t")).Select(link => (int)link.Font.Size.Unit.Value));
+        }
+
+        [Fact]
+        public void TagClicked()
+        {
+            Cloud cloud = Build(new Cloud { TargetUrl = "" });
+            Click(cloud, "red");
+            Assert.Contains(Find<Label>(cloud), label => label.Text == "----------------");
+            Assert.Equal(new[]
+                {
+                    "Alpha http://localhost/Lists/Notes/DispForm.aspx?ID=1",
+                    "Beta http://localhost/Lists/Notes/DispForm.aspx?ID=2",
+                    "Delta http://localhost/sub/Lists/Notes/DispForm.aspx?ID=1",
+                    "Plan "
+                },
+                Find<HyperLink>(cloud).Select(link => link.Text + " " + link.NavigateUrl));
+        }
+
+        [Fact]
+        public void TagClickedRedirectsToTargetUrl()
+        {
+            HttpResponse response = Click(Build(new Cloud { TargetUrl = "/find?k=" }), "red");
+            Assert.Equal(302, response.StatusCode);
+            Assert.Equal("/find?k=red", response.RedirectLocation);
+        }
+
+        [Fact]
+        public void CloudFailing()
+        {
+            SPContext.Current = null;
+            Cloud cloud = Build(new Cloud());
+            var label = (Label)Assert.Single(((Control)cloud).Controls.Cast<Control>());
+            Assert.Equal("ms-formvalidation", label.CssClass);
+            Assert.Contains("GetResults", label.Text);
+        }
+
+        private static string Display(SPList list, int index)
+        {
+            var writer = new StringWriter();
+            var control = list.Fields["Tags"].FieldRenderingControl;
+            control.ItemContext = new SPContext { ListItem = list.Items[index] };
+            control.RenderControl(new HtmlTextWriter(writer));
+            return writer.ToString();
+        }
+
+        private static Cloud Build(Cloud cloud)
+        {
+            new HostPage { EnableEventValidation = false }.Controls.Add(cloud);
+            cloud.FindControl("any");
+            return cloud;
+        }
+
+        /// <summary>
+        /// Posts the page back with the tag's link as the event target.
+        /// </summary>
+        private static HttpResponse Click(Cloud cloud, string tag)
+        {
+            string target = Find<LinkButton>(cloud).Single(link => link.Text == tag).UniqueID;
+            var response = new HttpResponse(new StringWriter());
+            ((IHttpHandler)cloud.Page).ProcessRequest(new HttpContext(new HttpRequest("", "http://localhost/Default.aspx", "__EVENTTARGET=" + target), response));
+            return response;
+        }
+
+        private static IEnumerable<T> Find<T>(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                if (child is T)
+                    yield return (T)(object)child;
+                foreach (T found in Find<T>(child))
+                    yield return found;
+            }
+        }
+
+        /// <summary>
+        /// A page that runs its lifecycle, postbacks included, and leaves the rendering out.
+        /// </summary>
+        private class HostPage : Page
+        {
+            protected override void Render(HtmlTextWriter writer)
+            {
+            }
+        }
+    }
+}
