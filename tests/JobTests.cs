@@ -83,10 +83,12 @@ namespace Tests
                 Find<LinkButton>(cloud).Where(link => link.Text.StartsWith("t")).Select(link => (int)link.Font.Size.Unit.Value));
         }
 
-        [Fact]
-        public void TagClicked()
+        [Theory]
+        [InlineData(false, "")]
+        [InlineData(true, "_blank")]
+        public void TagClicked(bool newWindows, string target)
         {
-            Cloud cloud = Build(new Cloud { TargetUrl = "" });
+            Cloud cloud = Build(new Cloud { TargetUrl = "", OpenItemsInNewWindows = newWindows });
             Click(cloud, "red");
             Assert.Contains(Find<Label>(cloud), label => label.Text == "----------------");
             Assert.Equal(new[]
@@ -97,6 +99,7 @@ namespace Tests
                     "Plan "
                 },
                 Find<HyperLink>(cloud).Select(link => link.Text + " " + link.NavigateUrl));
+            Assert.All(Find<HyperLink>(cloud), link => Assert.Equal(target, link.Target));
         }
 
         [Fact]

@@ -208,7 +208,8 @@ namespace TagCloud.TagCloud
                 var hlLink = new HyperLink
                 {
                     Text = System.Web.HttpUtility.HtmlEncode(link.Title),
-                    NavigateUrl = link.ItemUrl
+                    NavigateUrl = link.ItemUrl,
+                    Target = OpenItemsInNewWindows ? "_blank" : string.Empty
                 };
                 cell.Controls.Add(hlLink);
             }
