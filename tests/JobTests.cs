@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The jobs of shared/jobs.md, driven as the host drives them, on the content of site.xml.
+    /// The jobs of shared/jobs.md, driven as the host drives them, on the example's content (example/site.xml).
     /// </summary>
     public class JobTests
     {
@@ -28,7 +28,7 @@ namespace Tests
         public void TagColumnConfigured()
         {
             SPField field = Notes.Fields["Tags"];
-            Assert.Equal("/search?q=", XElement.Parse(field.SchemaXml).Attribute("Target").Value);
+            Assert.Equal("", XElement.Parse(field.SchemaXml).Attribute("Target").Value);
 
             field.SetCustomProperty("Target", "/find?k=");
             field.Update();
@@ -38,29 +38,25 @@ namespace Tests
         [Fact]
         public void TagColumnDisplayed()
         {
-            Assert.Equal("<a href=\"/search?q=red\">red</a><span>, </span><a href=\"/search?q=%20blue\"> blue</a>", Display(Notes, 0));
-        }
-
-        [Fact]
-        public void TagColumnDisplayedWithoutTargetOrValue()
-        {
-            SPList documents = site.RootWeb.Lists[1];
-            Assert.Equal("<a href=\"http://localhost/_layouts/OSSSearchResults.aspx?k=red\">red</a>", Display(documents, 0));
-            Assert.Equal("", Display(Notes, 2));
+            Assert.Equal("<a href=\"http://localhost/_layouts/OSSSearchResults.aspx?k=project\">project</a><span>, </span>"
+                + "<a href=\"http://localhost/_layouts/OSSSearchResults.aspx?k=%20planning\"> planning</a>", Display(0));
+            Notes.Fields["Tags"].SetCustomProperty("Target", "/find?k=");
+            Assert.Equal("<a href=\"/find?k=project\">project</a><span>, </span><a href=\"/find?k=%20planning\"> planning</a>", Display(0));
+            Assert.Equal("", Display(2));
         }
 
         [Fact]
         public void CloudShown()
         {
             Cloud cloud = Build(new Cloud());
-            Assert.Equal(new[] { "red|4 occorrenze|14pt", "blue|1 occorrenze|8pt", "green|1 occorrenze|8pt" },
+            Assert.Equal(new[] { "project|2 occorrenze|10pt", "planning|4 occorrenze|14pt", "budget|1 occorrenze|8pt", "report|1 occorrenze|8pt" },
                 Find<LinkButton>(cloud).Select(link => link.Text + "|" + link.ToolTip + "|" + link.Font.Size));
         }
 
         [Theory]
-        [InlineData(Enumerations.SearchScopes.Web, true, "/", "red:3 blue:1")]
-        [InlineData(Enumerations.SearchScopes.Web, false, "/", "red:3 blue:1 :1")]
-        [InlineData(Enumerations.SearchScopes.Recursive, false, "/sub", "green:1 red:1")]
+        [InlineData(Enumerations.SearchScopes.Web, true, "/", "project:2 planning:3 budget:1")]
+        [InlineData(Enumerations.SearchScopes.Web, false, "/", "project:2 planning:3 budget:1 :1")]
+        [InlineData(Enumerations.SearchScopes.Recursive, false, "/team", "report:1 planning:1")]
         public void CloudTakesScopeAndQueryPath(Enumerations.SearchScopes scope, bool cache, string web, string tags)
         {
             SPContext.Current.Web = site.RootWeb.WebsBelow().Single(w => w.ServerRelativeUrl == web);
@@ -89,14 +85,14 @@ namespace Tests
         public void TagClicked(bool newWindows, string target)
         {
             Cloud cloud = Build(new Cloud { TargetUrl = "", OpenItemsInNewWindows = newWindows });
-            Click(cloud, "red");
+            Click(cloud, "planning");
             Assert.Contains(Find<Label>(cloud), label => label.Text == "----------------");
             Assert.Equal(new[]
                 {
-                    "Alpha http://localhost/Lists/Notes/DispForm.aspx?ID=1",
-                    "Beta http://localhost/Lists/Notes/DispForm.aspx?ID=2",
-                    "Delta http://localhost/sub/Lists/Notes/DispForm.aspx?ID=1",
-                    "Plan "
+                    "Kickoff meeting http://localhost/Lists/Notes/DispForm.aspx?ID=1",
+                    "Budget review http://localhost/Lists/Notes/DispForm.aspx?ID=2",
+                    "Write the report http://localhost/team/Lists/Tasks/DispForm.aspx?ID=1",
+                    "Project plan "
                 },
                 Find<HyperLink>(cloud).Select(link => link.Text + " " + link.NavigateUrl));
             Assert.All(Find<HyperLink>(cloud), link => Assert.Equal(target, link.Target));
@@ -105,9 +101,9 @@ namespace Tests
         [Fact]
         public void TagClickedRedirectsToTargetUrl()
         {
-            HttpResponse response = Click(Build(new Cloud { TargetUrl = "/find?k=" }), "red");
+            HttpResponse response = Click(Build(new Cloud { TargetUrl = "/find?k=" }), "planning");
             Assert.Equal(302, response.StatusCode);
-            Assert.Equal("/find?k=red", response.RedirectLocation);
+            Assert.Equal("/find?k=planning", response.RedirectLocation);
         }
 
         [Fact]
@@ -120,11 +116,11 @@ namespace Tests
             Assert.Contains("GetResults", label.Text);
         }
 
-        private static string Display(SPList list, int index)
+        private string Display(int index)
         {
             var writer = new StringWriter();
-            var control = list.Fields["Tags"].FieldRenderingControl;
-            control.ItemContext = new SPContext { ListItem = list.Items[index] };
+            var control = Notes.Fields["Tags"].FieldRenderingControl;
+            control.ItemContext = new SPContext { ListItem = Notes.Items[index] };
             control.RenderControl(new HtmlTextWriter(writer));
             return writer.ToString();
         }
