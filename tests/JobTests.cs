@@ -43,6 +43,10 @@ namespace Tests
             Notes.Fields["Tags"].SetCustomProperty("Target", "/find?k=");
             Assert.Equal("<a href=\"/find?k=project\">project</a><span>, </span><a href=\"/find?k=%20planning\"> planning</a>", Display(0));
             Assert.Equal("", Display(2));
+            Notes.Items[2]["Tags"] = "<b>x</b>";
+            Assert.Equal("<a href=\"/find?k=%3Cb%3Ex%3C%2Fb%3E\">&lt;b&gt;x&lt;/b&gt;</a>", Display(2));
+            Notes.Fields["Tags"].SetCustomProperty("Separator", null);
+            Assert.Equal("<a href=\"/find?k=project%2C%20planning\">project, planning</a>", Display(0));
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace TagField
             if (this.ListItemFieldValue == null)
                 return;
             string tags = this.ListItemFieldValue.ToString();
-            string[] tagsArray = tags.Split(this.Separator[0]);
+            string[] tagsArray = string.IsNullOrEmpty(this.Separator) ? new[] { tags } : tags.Split(this.Separator[0]);
             for (int i = 0; i < tagsArray.Length; i++)
             {
                 string tag = tagsArray[i];
@@ -66,7 +66,7 @@ namespace TagField
             }
             //add the link
             HyperLink linkHyper = new HyperLink();
-            linkHyper.Text = tag;
+            linkHyper.Text = System.Web.HttpUtility.HtmlEncode(tag);
             linkHyper.NavigateUrl = this.GetDestinationUrl(tag);
             linkHyper.RenderControl(output);
         }
