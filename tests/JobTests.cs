@@ -17,7 +17,9 @@ namespace Tests
     /// </summary>
     public class JobTests
     {
-        private readonly SPSite site = SPSiteLoader.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site.xml"), "http://localhost");
+        private static readonly string SitePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site.xml");
+
+        private readonly SPSite site = SPSiteLoader.Load(SitePath, "http://localhost");
 
         private SPList Notes
         {
@@ -84,19 +86,20 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(false, "")]
-        [InlineData(true, "_blank")]
-        public void TagClicked(bool newWindows, string target)
+        [InlineData(false, "", "http://localhost")]
+        [InlineData(true, "_blank", "http://localhost/sites/team")]
+        public void TagClicked(bool newWindows, string target, string siteUrl)
         {
+            SPSiteLoader.Load(SitePath, siteUrl);
             Cloud cloud = Build(new Cloud { TargetUrl = "", OpenItemsInNewWindows = newWindows });
             Click(cloud, "planning");
             Assert.Contains(Find<Label>(cloud), label => label.Text == "----------------");
             Assert.Equal(new[]
                 {
-                    "Kickoff meeting http://localhost/Lists/Notes/DispForm.aspx?ID=1",
-                    "Budget review http://localhost/Lists/Notes/DispForm.aspx?ID=2",
-                    "Write the report http://localhost/team/Lists/Tasks/DispForm.aspx?ID=1",
-                    "Project plan "
+                    "Kickoff meeting " + siteUrl + "/Lists/Notes/DispForm.aspx?ID=1",
+                    "Budget review " + siteUrl + "/Lists/Notes/DispForm.aspx?ID=2",
+                    "Write the report " + siteUrl + "/team/Lists/Tasks/DispForm.aspx?ID=1",
+                    "Project plan " + siteUrl + "/Shared Documents/DispForm.aspx?ID=1"
                 },
                 Find<HyperLink>(cloud).Select(link => link.Text + " " + link.NavigateUrl));
             Assert.All(Find<HyperLink>(cloud), link => Assert.Equal(target, link.Target));

@@ -370,9 +370,8 @@ namespace TagCloud.TagCloud
             {
                 string paths = s.Split('#')[1];
                 string path = paths.Remove(paths.LastIndexOf('/'));
-                string offset = s.Substring(s.LastIndexOf('/') + 1);
-                string id = offset.Remove(offset.LastIndexOf('_'));
-                itemUrl = SPContext.Current.Web.Site.Url + "/" + path + "/DispForm.aspx?ID=" + id;
+                string id = s.Remove(s.IndexOf(';'));
+                itemUrl = new Uri(SPContext.Current.Web.Site.Url).GetLeftPart(UriPartial.Authority) + "/" + path + "/DispForm.aspx?ID=" + id;
             }
             catch (Exception)
             {

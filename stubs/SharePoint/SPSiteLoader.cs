@@ -16,7 +16,7 @@ namespace Microsoft.SharePoint
         public static SPSite Load(string path, string url)
         {
             var site = new SPSite { Url = url };
-            site.RootWeb = LoadWeb(XElement.Load(path).Element("Web"), site, "/");
+            site.RootWeb = LoadWeb(XElement.Load(path).Element("Web"), site, new Uri(url).AbsolutePath);
             SPContext.Current = new SPContext { Site = site, Web = site.RootWeb };
             return site;
         }

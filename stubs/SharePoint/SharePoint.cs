@@ -55,7 +55,7 @@ namespace Microsoft.SharePoint
 
         public string Url
         {
-            get { return Site.Url + ServerRelativeUrl.TrimEnd('/'); }
+            get { return new Uri(new Uri(Site.Url), ServerRelativeUrl).AbsoluteUri.TrimEnd('/'); }
         }
 
         public List<SPWeb> Webs { get; } = new List<SPWeb>();
