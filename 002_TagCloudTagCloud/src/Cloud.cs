@@ -27,7 +27,7 @@ namespace TagCloud.TagCloud
     }
 
     [Guid("5e6a5492-4886-4a9f-98f5-dba858b4f34a")]
-    public class Cloud : WebPart
+    public class Cloud : System.Web.UI.WebControls.WebParts.WebPart
     {
         readonly Dictionary<string, Tag> Tags = new Dictionary<string, Tag>();
         private readonly Random rnd = new Random(DateTime.Now.Millisecond);
