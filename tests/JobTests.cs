@@ -61,7 +61,7 @@ namespace Tests
 
         [Theory]
         [InlineData(Enumerations.SearchScopes.Web, true, "/", "project:2 planning:3 budget:1")]
-        [InlineData(Enumerations.SearchScopes.Web, false, "/", "project:2 planning:3 budget:1 :1")]
+        [InlineData(Enumerations.SearchScopes.Web, false, "/", "project:2 planning:3 budget:1")]
         [InlineData(Enumerations.SearchScopes.Recursive, false, "/team", "report:1 planning:1")]
         public void CloudTakesScopeAndQueryPath(Enumerations.SearchScopes scope, bool cache, string web, string tags)
         {

@@ -325,7 +325,8 @@ namespace TagCloud.TagCloud
                 string[] tag = tags.Split(Separator);
                 foreach (string localTag in tag)
                 {
-                    GetTag(row, localTag.Trim());
+                    if (localTag.Trim().Length > 0)
+                        GetTag(row, localTag.Trim());
                 }
             }
         }
