@@ -322,8 +322,8 @@ namespace TagCloud.TagCloud
             foreach (DataRow row in results.Rows)
             {
                 string tags = row[3].ToString();
-                string[] tag = tags.Split(Separator);
-                foreach (string localTag in tag)
+                string[] tagsArray = tags.Split(Separator);
+                foreach (string localTag in tagsArray)
                 {
                     if (localTag.Trim().Length > 0)
                         GetTag(row, localTag.Trim());
@@ -341,8 +341,8 @@ namespace TagCloud.TagCloud
 
         private void UpdateTag(DataRow row, string localTag)
         {
-            Tag newTag = Tags[localTag];
-            SaveTag(newTag, row);
+            Tag tag = Tags[localTag];
+            SaveTag(tag, row);
         }
 
         private void AddTag(DataRow row, string localTag)
@@ -352,7 +352,7 @@ namespace TagCloud.TagCloud
             Tags.Add(localTag, newTag);
         }
 
-        private static void SaveTag(Tag newTag, DataRow row)
+        private static void SaveTag(Tag tag, DataRow row)
         {
             var newLink = new TagLink
             {
@@ -361,17 +361,17 @@ namespace TagCloud.TagCloud
                 ItemUrl = GetItemUrl(row[4].ToString()),
                 Title = row[5].ToString()
             };
-            newTag.Links.Add(newLink);
+            tag.Links.Add(newLink);
         }
 
-        private static string GetItemUrl(string s)
+        private static string GetItemUrl(string fileRef)
         {
             string itemUrl = string.Empty;
             try
             {
-                string paths = s.Split('#')[1];
-                string path = paths.Remove(paths.LastIndexOf('/'));
-                string id = s.Remove(s.IndexOf(';'));
+                string fileUrl = fileRef.Split('#')[1];
+                string path = fileUrl.Remove(fileUrl.LastIndexOf('/'));
+                string id = fileRef.Remove(fileRef.IndexOf(';'));
                 itemUrl = new Uri(SPContext.Current.Web.Site.Url).GetLeftPart(UriPartial.Authority) + "/" + path + "/DispForm.aspx?ID=" + id;
             }
             catch (Exception)
@@ -470,6 +470,6 @@ namespace TagCloud.TagCloud
             set { title = value; }
         }
     }
-}
 
     #endregion
+}
