@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The jobs of shared/jobs.md, driven as the host drives them, on the example's content (example/site.xml).
+    /// What the two parts do for their users, driven as the host drives them, on the example's content (example/site.xml).
     /// </summary>
     public class JobTests
     {
